@@ -1,0 +1,2 @@
+# Switches the display to the PC screen only, as Windows+P does.
+DisplaySwitch.exe /internal
